@@ -347,6 +347,51 @@ namespace GifConverter
             return true;
         }
 
+        /// <summary>
+        /// Starts ffmpeg on the chosen span without waiting. OnConvertProcessExit resets the UI,
+        /// shows the failure or starts the optimizer.
+        /// </summary>
+        private void ButtonConvert_Click(object sender, RoutedEventArgs e)
+        {
+            if (!ValidateInput())
+            {
+                return;
+            }
+
+            ShowConversionInProgress();
+            // Emptied so the error dialog shows this run's line, not an earlier one's.
+            lastErrorOutput = "";
+
+            ProcessStartInfo startInfoConverter = new ProcessStartInfo();
+            startInfoConverter.CreateNoWindow = true;
+            startInfoConverter.UseShellExecute = false;
+            startInfoConverter.RedirectStandardError = true;
+
+            startInfoConverter.FileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ffmpeg\\ffmpeg.exe");
+            // -y overwrites an existing GIF, since nothing would answer ffmpeg's question.
+            startInfoConverter.Arguments = "-y -ss " + currentStartTime.ToString(CultureInfo.InvariantCulture) + " ";
+            startInfoConverter.Arguments += "-t " + (currentEndTime - currentStartTime).ToString(CultureInfo.InvariantCulture) + " ";
+            startInfoConverter.Arguments += "-i \"" + TextBoxInputPath.Text.Replace("\"", "") + "\" ";
+            startInfoConverter.Arguments += "-vf \"fps=" + SliderFPS.Value.ToString(CultureInfo.InvariantCulture) + ",scale=" +
+                TextBoxResolutionX.Text + ":" + TextBoxResolutionY.Text;
+            if (CheckBoxCustomPalette.IsChecked == true)
+            {
+                // One copy of the frames makes the palette, which the other copy is then mapped to.
+                startInfoConverter.Arguments += ",split[s0][s1];[s0]palettegen=max_colors=" +
+                    SliderMaxColors.Value.ToString(CultureInfo.InvariantCulture) + "[p];[s1][p]paletteuse=dither=" +
+                    ((ComboBoxItem)ComboBoxDithering.SelectedItem).Content;
+            }
+            // 0 loops forever, -1 plays once.
+            startInfoConverter.Arguments += "\" -loop " + (CheckBoxLoop.IsChecked == true ? "0" : "-1") + " ";
+            startInfoConverter.Arguments += "\"" + TextBoxOutputPath.Text.Replace("\"", "") + "\"";
+
+            currentProcess = Process.Start(startInfoConverter);
+            currentProcess.EnableRaisingEvents = true;
+            currentProcess.Exited += OnConvertProcessExit;
+            currentProcess.ErrorDataReceived += OnErrorDataReceived;
+            currentProcess.BeginErrorReadLine();
+        }
+
         private void ButtonExit_Click(object sender, RoutedEventArgs e)
         {
             App.Current.Shutdown();
