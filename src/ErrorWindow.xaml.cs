@@ -17,8 +17,9 @@ namespace GifConverter
         private void GridDragWindowArea_MouseDown(object sender, MouseButtonEventArgs e)
         {
             // The window has no system title bar, so dragging this strip is the only way to move
-            // it.
-            DragMove();
+            // it. DragMove throws unless the left button is down.
+            if (e.ChangedButton == MouseButton.Left)
+                DragMove();
         }
 
         private void ButtonExit_Click(object sender, RoutedEventArgs e)

@@ -19,7 +19,9 @@ namespace GifConverter
 
         private void GridDragWindowArea_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            DragMove();
+            // DragMove throws unless the left button is down.
+            if (e.ChangedButton == MouseButton.Left)
+                DragMove();
         }
 
         private void ButtonExit_Click(object sender, RoutedEventArgs e)

@@ -70,7 +70,7 @@ namespace GifConverter
 
             startInfoOptimizer.FileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "gifsicle\\gifsicle.exe");
             // Quotes are stripped so the path cannot end the quoted argument early.
-            startInfoOptimizer.Arguments = "-i \"" + TextBoxOutputPath.Text.Replace("\"", "") + "\" ";
+            startInfoOptimizer.Arguments = "\"" + TextBoxOutputPath.Text.Replace("\"", "") + "\" ";
             startInfoOptimizer.Arguments += "-o \"" + TextBoxOutputPath.Text.Replace("\"", "") + "\" ";
             startInfoOptimizer.Arguments += "-O2 --lossy";
 
@@ -404,7 +404,9 @@ namespace GifConverter
         
         private void GridDragWindowArea_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            DragMove();
+            // DragMove throws unless the left button is down.
+            if (e.ChangedButton == MouseButton.Left)
+                DragMove();
         }
 
         private void SliderMaxColors_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
