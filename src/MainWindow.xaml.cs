@@ -241,12 +241,12 @@ namespace GifConverter
             probeDurationProcess.WaitForExit();
             // Everything except digits and dots is removed, e.g. "12.345678\r\n" becomes
             // "12.345678".
-            string conversionOutput = Regex.Replace(probeDurationProcess.StandardOutput.ReadToEnd(), "[^.0-9]", "");
+            string durationOutput = Regex.Replace(probeDurationProcess.StandardOutput.ReadToEnd(), "[^.0-9]", "");
             probeDurationProcess.Close();
 
             // On failure TryParse sets the duration to 0, which ValidateInput rejects. The time
             // boxes keep their old text.
-            if (Double.TryParse(conversionOutput, NumberStyles.Any, CultureInfo.InvariantCulture, out currentInputDuration))
+            if (Double.TryParse(durationOutput, NumberStyles.Any, CultureInfo.InvariantCulture, out currentInputDuration))
             {
                 TextBoxStartTime.Text = "0.0";
                 // Invariant culture keeps the dot decimal, so ValidateInput parses it back.
@@ -484,19 +484,19 @@ namespace GifConverter
         /// </summary>
         private void FillTextBoxWithDrop(DragEventArgs e, TextBox textBoxToFill)
         {
-            string[] fileToBeOpened = null;
+            string[] droppedFiles = null;
 
             if (e.Data.GetDataPresent(DataFormats.FileDrop))
             {
-                fileToBeOpened = e.Data.GetData(DataFormats.FileDrop) as string[];
+                droppedFiles = e.Data.GetData(DataFormats.FileDrop) as string[];
             }
 
-            if (fileToBeOpened == null || fileToBeOpened.Length == 0)
+            if (droppedFiles == null || droppedFiles.Length == 0)
             {
                 return;
             }
 
-            textBoxToFill.Text = fileToBeOpened[0];
+            textBoxToFill.Text = droppedFiles[0];
         }
 
         private void FileDragInput_DragEnter(object sender, DragEventArgs e)
